@@ -7,8 +7,8 @@ using Microsoft.Win32;
 /// Per-user install and uninstall: copies the app folder, writes the shortcuts and the Uninstall entry.
 /// </summary>
 internal static class InstallUtil {
-    // Program.IsInstalledLocation reads InstallLocation from this same key.
-    private const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\Qytravo";
+    /// <summary>HKCU key of the Uninstall entry; Program.IsInstalledLocation reads InstallLocation from it.</summary>
+    internal const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\Qytravo";
 
     /// <summary>While true, InstallUtil shows no message box.</summary>
     internal static bool SuppressDialogs;

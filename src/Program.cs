@@ -107,7 +107,7 @@ internal static class Program {
     /// <summary>True if this copy is running from the registered install folder (Uninstall key says so).</summary>
     private static bool IsInstalledLocation() {
         try {
-            using (RegistryKey k = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\Qytravo", false)) {
+            using (RegistryKey k = Registry.CurrentUser.OpenSubKey(InstallUtil.UninstallKey, false)) {
                 if (k == null) return false;
                 string loc = k.GetValue("InstallLocation") as string;
                 if (String.IsNullOrEmpty(loc)) return false;
